@@ -1,0 +1,61 @@
+using Android.Content.PM;
+using AndroidX.Core.Content;
+using Alnotor.Barcoding;
+using Alnotor.CompactForms;
+
+namespace Alnotor.Warehouse.Compact
+{
+    public class AndroidMobileComputer : MobileComputer
+    {
+        public override object Scanner => Camera.Device.Current;
+
+        public static MobileComputer CreateAndroidMobile()
+        {
+            var computer = new AndroidMobileComputer();
+            InitGlobalCameraScanner();
+            return computer;
+        }
+
+        public static void InitGlobalCameraScanner()
+        {
+            if (Camera.Device.Current == null && CommonDevice.Current?.IsHardwareScanner != true
+                && ContextCompat.CheckSelfPermission(Common.Context, "android.permission.CAMERA") == Permission.Granted)
+            {
+                Camera.Device.Current = new Camera.Device();
+                Camera.Device.Current.Scan += (s, e) => (CommonDevice.Current as AndroidMobileComputer)?.OnScan(e.BarcodeData.Data);
+            }
+        }
+
+        public static void GlobalCameraClick()
+        {
+            FormStack.InvokeIfNeeded(() =>
+            {
+                InitGlobalCameraScanner();
+                var camera = Camera.Device.Current;
+                if (camera?.IsTurnedOn == true)
+                {
+                    camera.HideCameraPreviewUI();
+                    camera.TurnOff();
+                }
+                else if (camera != null)
+                {
+                    camera.TurnOn();
+                    camera.ShowCameraPreviewUI(true);
+                }
+            });
+        }
+
+        public override void TurnOnScanner()
+        {
+            InitGlobalCameraScanner();
+            Camera.Device.Current?.TurnOn();
+            Camera.Device.Current?.ShowCameraPreviewUI(true);
+        }
+
+        public override void TurnOffScanner()
+        {
+            Camera.Device.Current?.HideCameraPreviewUI();
+            Camera.Device.Current?.TurnOff();
+        }
+    }
+}
