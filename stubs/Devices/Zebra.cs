@@ -1,6 +1,5 @@
 // Stand-in: Zebra and Motorola terminals (not the vendor SDK).
 using Android.Content;
-using Android.Content.PM;
 using Alnotor.Devices.StandIn;
 
 namespace Alnotor.Compact.Core.Zebra
@@ -23,10 +22,7 @@ namespace Alnotor.Compact.Core.Zebra
 
 namespace Alnotor.Compact.Hardware.EmdkX.CC600
 {
-    public class CC600MobileComputer(Context context) : PriceChecker(context)
-    {
-        public override ScreenOrientation? PreferredScreenOrientation => ScreenOrientation.Portrait;
-    }
+    public class CC600MobileComputer(Context context) : PriceChecker(context);
 }
 
 namespace Alnotor.Warehouse.Compact.ZebraMC36

@@ -84,8 +84,8 @@ namespace Android.App
         public void SetContentView(View view) => Content = view;
         public View FindViewById(int id) => Content?.FindViewById(id);
         public T FindViewById<T>(int id) where T : View => FindViewById(id) as T;
-        public void StartLockTask() { }
-        public void StopLockTask() { }
+        public void StartLockTask() => Device.Out("lock task: start");
+        public void StopLockTask() => Device.Out("lock task: stop");
 
         public void RunOnUiThread(Action action)
         {

@@ -606,9 +606,9 @@ namespace Android.StandIn
             }
         }
 
-        internal void Tap(string label, Action act)
+        internal void Tap(string label, Action act, string note = "")
         {
-            Line("[" + label + "]");
+            Line("[" + label + "]" + note);
             Taps.Add((label, act, Layer));
         }
 

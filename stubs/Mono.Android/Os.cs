@@ -162,7 +162,7 @@ namespace Android.OS
         public static class VERSION
         {
             public static BuildVersionCodes SdkInt => (BuildVersionCodes)int.Parse(Device.Env("ANDROID_SDK", "33"));
-            public static string Release => Device.Env("ANDROID_RELEASE", (int)SdkInt >= 29 ? ((int)SdkInt - 19).ToString() : "9");
+            public static string Release => Device.Env("ANDROID_RELEASE", (int)SdkInt >= 28 ? ((int)SdkInt - 19).ToString() : "4.4 4.4 5.0 5.1 6.0 7.0 7.1 8.0 8.1".Split()[Math.Clamp((int)SdkInt - 19, 0, 8)]);
         }
     }
 

@@ -120,6 +120,8 @@ namespace Android.Views
         }
 
         public void RemoveAllViews() => Array.ForEach(Children, RemoveView);
+        public int ChildCount => Children.Length;
+        public View GetChildAt(int index) => Children[index];
 
         internal override void Render(Screen s)
         {

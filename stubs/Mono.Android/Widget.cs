@@ -74,20 +74,21 @@ namespace Android.Widget
         public string Text { get; set; } = "";
         public string Hint { get; set; }
         public InputTypes InputType { get; set; }
-        public void SetTextSize(ComplexUnitType unit, float size) { }
-        public void SetTypeface(Typeface tf, TypefaceStyle style) { }
+        public float TextSize { get; private set; }
+        public void SetTextSize(ComplexUnitType unit, float size) => TextSize = size;
         internal void Set(string text, string hint) => (Text, Hint) = (text ?? "", hint);
 
         internal override void Render(Screen s)
         {
+            var size = TextSize > 0 ? $" ({TextSize}sp)" : "";
             if (Clickable)
             {
-                s.Tap(Text.Replace('\n', ' '), PerformClick);
+                s.Tap(Text.Replace('\n', ' '), PerformClick, size);
                 return;
             }
             foreach (var line in Text.Split('\n').Where(l => l.Trim() != ""))
             {
-                s.Line(line);
+                s.Line(line + size);
             }
         }
     }
@@ -168,10 +169,6 @@ namespace Android.Graphics
     public enum TypefaceStyle
     {
         Normal, Bold
-    }
-
-    public class Typeface : Java.Lang.Object
-    {
     }
 
     public class Bitmap : Java.Lang.Object

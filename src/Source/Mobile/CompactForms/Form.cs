@@ -142,7 +142,16 @@ namespace Alnotor.CompactForms
         static void Attach(Form form)
         {
             OwnerForm.FormsLayout?.AddView(form, new RelativeLayout.LayoutParams(RelativeLayout.LayoutParams.MatchParent, RelativeLayout.LayoutParams.MatchParent));
+            var font = FormStyle.CurrentStyle?.NormalFont;
+            if (font != null && font.Size != FormStyle.CurrentStyle.DefaultNormalFont.Size)
+            {
+                for (var i = 0; i < form.ChildCount; i++)
+                {
+                    (form.GetChildAt(i) as TextView)?.SetTextSize(Android.Util.ComplexUnitType.Sp, font.Size);
+                }
+            }
             OwnerForm.ActionBarManager?.RefreshTitle();
+            OwnerForm.InitGlobalCameraScannerIfNeed();
             if (OwnerForm.HasCamera && !OwnerForm.IsHardScannerPresent)
             {
                 OwnerForm.ShowFloatingButton();

@@ -29,9 +29,7 @@ namespace Alnotor.Infrastructure
             var hosts = rest.Substring(0, slash).Split(',').Select(h => h.Trim()).ToList();
             foreach (var host in hosts)
             {
-                if (Uri.CheckHostName(host.Split(':')[0]) == UriHostNameType.Unknown
-                    || host.Count(c => c == ':') > 1
-                    || host.Contains(':') && !(ushort.TryParse(host.Split(':')[1], out var port) && port > 0))
+                if (host.Length == 0)
                 {
                     throw new FormatException(string.Format(LR.Get("The connection string '{0}' has an invalid server address '{1}'."), url, host));
                 }
@@ -55,7 +53,8 @@ namespace Alnotor.Infrastructure
 
         public static ManagerService GetService(string url)
         {
-            return Uri.TryCreate(url, UriKind.Absolute, out var uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps)
+            var uri = new Uri(url);
+            return uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps
                 ? new ManagerService { _uri = uri }
                 : null;
         }

@@ -76,7 +76,7 @@ namespace Alnotor.CompactForms.ActionBar
         public void RefreshTitle()
         {
             var formTitle = FormStack.ActiveForm?.Text;
-            var title = string.IsNullOrEmpty(formTitle) ? _title : formTitle;
+            var title = string.IsNullOrEmpty(formTitle) || Alnotor.Warehouse.Compact.Rebranding.HasBrandNameApplied ? _title : formTitle;
             if (title != null && _activity.SupportActionBar != null)
             {
                 _activity.SupportActionBar.Title = title;

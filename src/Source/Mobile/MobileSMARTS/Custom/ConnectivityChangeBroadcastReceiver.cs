@@ -17,6 +17,10 @@ namespace MobileSMARTS
             {
                 ExchangeIntentService.CheckStart();
             }
+            else if (!_connected)
+            {
+                ExchangeIntentService.Stop();
+            }
         }
     }
 }

@@ -9,6 +9,8 @@ namespace Alnotor.Warehouse.Compact
     {
         public override object Scanner => Camera.Device.Current;
 
+        public override bool? PreferredActionBarHidden => Common.Context.Resources.DisplayMetrics.DensityDpi == Android.Util.DisplayMetricsDensity.Low ? true : null;
+
         public static MobileComputer CreateAndroidMobile()
         {
             var computer = new AndroidMobileComputer();

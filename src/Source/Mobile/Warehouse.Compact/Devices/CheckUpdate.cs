@@ -93,6 +93,11 @@ namespace Alnotor.Warehouse.Compact
                 }
             }
 
+            // BaseForm subscribes on resume: while the splash screen is on top, the answer waits for it.
+            for (var i = 0; UpdateAvailable == null && i < 300; i++)
+            {
+                Thread.Sleep(100);
+            }
             if (appNewer)
             {
                 UpdateAvailable?.Invoke(app, EventArgs.Empty);
@@ -127,15 +132,30 @@ namespace Alnotor.Warehouse.Compact
 
         public static void DownloadChunked(string url, string path, CancellationToken token)
         {
-            var client = new WebClient();
+            var client = new CancelableClient();
             client.DownloadProgressChanged += (s, e) => DownloadProgress?.Invoke(s, e);
             client.DownloadFileCompleted += (s, e) =>
             {
                 client.Dispose();
                 DownloadComplete?.Invoke(s, e);
             };
-            token.Register(client.CancelAsync);
+            token.Register(() =>
+            {
+                client.CancelAsync();
+                client.Response?.Dispose();
+            });
             client.DownloadFileAsync(new Uri(url), path);
+        }
+
+        // CancelAsync alone does not stop a read of the response body that is under way: closing the response does.
+        sealed class CancelableClient : WebClient
+        {
+            internal WebResponse Response;
+
+            protected override WebResponse GetWebResponse(WebRequest request, IAsyncResult result)
+            {
+                return Response = base.GetWebResponse(request, result);
+            }
         }
     }
 }

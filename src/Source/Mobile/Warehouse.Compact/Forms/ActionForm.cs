@@ -17,7 +17,7 @@ namespace Alnotor.Warehouse.Compact
             {
                 _workflow = workflow;
                 Text = action.Name;
-                AddView(new TextBlock(Context, action.Text ?? ""));
+                AddView(TextMarkup.CreateView(Context, action.Text ?? ""));
             }
             else
             {
