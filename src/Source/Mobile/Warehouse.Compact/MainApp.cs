@@ -112,7 +112,6 @@ namespace Alnotor.Warehouse.Compact
                 {
                     Directory.CreateDirectory(Path.Combine(PathConfiguration.MainPath, dir));
                 }
-                InitLogger(activity);
                 Log.Write("Mobile SMARTS " + ProgramVersion + " started", Log.LogType.Info);
             }
             catch (Exception ex)
@@ -205,17 +204,7 @@ namespace Alnotor.Warehouse.Compact
                 ExchangeIntentService.CheckStart();
                 if (!quick)
                 {
-                    ThreadPool.QueueUserWorkItem(x =>
-                    {
-                        try
-                        {
-                            CheckUpdate.CheckForUpdates(false);
-                        }
-                        catch (Exception ex)
-                        {
-                            Log.Write("CheckForUpdates", ex);
-                        }
-                    });
+                    CheckUpdate.CheckForUpdates(false);
                 }
             }
             callback?.Invoke(opened);

@@ -1,4 +1,3 @@
-using System.Threading;
 using AndroidX.DrawerLayout.Widget;
 using Google.Android.Material.Navigation;
 
@@ -27,17 +26,7 @@ namespace Alnotor.CompactForms.ActionBar
             }
             else if (id == Resource.Id.nav_check_updates)
             {
-                ThreadPool.QueueUserWorkItem(x =>
-                {
-                    try
-                    {
-                        Alnotor.Warehouse.Compact.CheckUpdate.CheckForUpdates(true);
-                    }
-                    catch (System.Exception ex)
-                    {
-                        Log.Write(LR.Get("Update check failed"), ex);
-                    }
-                });
+                Alnotor.Warehouse.Compact.CheckUpdate.CheckForUpdates(true);
             }
             else if (id == Resource.Id.nav_exit)
             {

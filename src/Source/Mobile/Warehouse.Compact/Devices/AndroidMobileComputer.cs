@@ -32,29 +32,29 @@ namespace Alnotor.Warehouse.Compact
         {
             FormStack.InvokeIfNeeded(() =>
             {
-                InitGlobalCameraScanner();
-                var camera = Camera.Device.Current;
-                if (camera?.IsTurnedOn == true)
+                if (Camera.Device.Current?.IsTurnedOn == true)
                 {
-                    camera.HideCameraPreviewUI();
-                    camera.TurnOff();
+                    TurnOffCamera();
                 }
-                else if (camera != null)
+                else
                 {
-                    camera.TurnOn();
-                    camera.ShowCameraPreviewUI(true);
+                    TurnOnCamera();
                 }
             });
         }
 
-        public override void TurnOnScanner()
+        public override void TurnOnScanner() => TurnOnCamera();
+
+        public override void TurnOffScanner() => TurnOffCamera();
+
+        static void TurnOnCamera()
         {
             InitGlobalCameraScanner();
             Camera.Device.Current?.TurnOn();
             Camera.Device.Current?.ShowCameraPreviewUI(true);
         }
 
-        public override void TurnOffScanner()
+        static void TurnOffCamera()
         {
             Camera.Device.Current?.HideCameraPreviewUI();
             Camera.Device.Current?.TurnOff();
