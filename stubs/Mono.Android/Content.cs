@@ -67,11 +67,11 @@ namespace Android.Content
     public class Intent : Java.Lang.Object
     {
         public const string ActionMain = "android.intent.action.MAIN", ActionView = "android.intent.action.VIEW",
-            ActionSend = "android.intent.action.SEND", ActionScreenOn = "android.intent.action.SCREEN_ON",
+            ActionSend = "android.intent.action.SEND", ActionSendMultiple = "android.intent.action.SEND_MULTIPLE", ActionScreenOn = "android.intent.action.SCREEN_ON",
             ActionScreenOff = "android.intent.action.SCREEN_OFF", ActionBootCompleted = "android.intent.action.BOOT_COMPLETED",
             CategoryDefault = "android.intent.category.DEFAULT", CategoryLauncher = "android.intent.category.LAUNCHER",
             CategoryBrowsable = "android.intent.category.BROWSABLE", ExtraText = "android.intent.extra.TEXT",
-            ExtraSubject = "android.intent.extra.SUBJECT";
+            ExtraSubject = "android.intent.extra.SUBJECT", ExtraStream = "android.intent.extra.STREAM";
 
         readonly Bundle extras = new Bundle();
         internal Type ComponentType;
@@ -100,13 +100,15 @@ namespace Android.Content
         public bool HasExtra(string name) => extras.ContainsKey(name);
         public Intent PutExtra(string name, string value) => Put(name, value);
         public Intent PutExtra(string name, bool value) => Put(name, value);
+        public Intent PutParcelableArrayListExtra(string name, IList<Android.OS.IParcelable> value) => Put(name, value);
         public string GetStringExtra(string name) => extras.GetString(name);
         public bool GetBooleanExtra(string name, bool def) => extras.GetBoolean(name, def);
         public Intent SetType(string type) => Set(() => Type = type);
         public Intent SetDataAndType(Net.Uri data, string type) => Set(() => (Data, Type) = (data, type));
         public Intent SetPackage(string package) => Set(() => Package = package);
         public Intent SetComponent(ComponentName c) => Set(() => (Component, ComponentType) = (c, null));
-        public Intent AddFlags(ActivityFlags flags) => this;
+        public ActivityFlags Flags { get; private set; }
+        public Intent AddFlags(ActivityFlags flags) => Set(() => Flags |= flags);
         internal Intent Put(string name, object value) => Set(() => extras.Map[name] = value);
 
         Intent Set(System.Action a)
@@ -115,7 +117,7 @@ namespace Android.Content
             return this;
         }
 
-        public override string ToString() => string.Join(" ", new[] { Action ?? Component?.ClassName, DataString, Type, extras.ToString() }.Where(x => !string.IsNullOrEmpty(x)));
+        public override string ToString() => string.Join(" ", new[] { Action ?? Component?.ClassName, DataString, Type, extras.ToString(), Flags == 0 ? null : "flags=" + Flags }.Where(x => !string.IsNullOrEmpty(x)));
     }
 
     public class IntentFilter : Java.Lang.Object

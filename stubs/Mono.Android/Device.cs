@@ -70,6 +70,7 @@ namespace Android.StandIn
         {
             bool b => b ? "true" : "false",
             IFormattable f => f.ToString(null, CultureInfo.InvariantCulture),
+            System.Collections.IEnumerable e and not string => string.Join(",", e.Cast<object>().Select(Str)),
             _ => v?.ToString() ?? ""
         };
 
@@ -248,38 +249,30 @@ namespace Android.StandIn
             return null;
         }
 
-        internal static void SendBroadcast(Intent i) => Post(() =>
+        // Like Android's system, it takes the broadcast at once: the receivers are those of this moment, and they run later on the main loop.
+        internal static void SendBroadcast(Intent i)
         {
-            var n = 0;
-            void deliver(Context c, Type t, BroadcastReceiver r = null)
-            {
-                n++;
-                (r ?? (BroadcastReceiver)Activator.CreateInstance(t)).OnReceive(c, i);
-            }
+            var targets = new List<(Context c, Type t, BroadcastReceiver r)>();
             if ((i.Package ?? Package) == Package)
             {
-                foreach (var (c, r, f) in Locked(receivers, () => receivers.ToArray()).Where(r => r.filter.Actions.Contains(i.Action)))
-                {
-                    deliver(c, null, r);
-                }
-                foreach (var t in App?.GetTypes().Where(t => t.IsDefined(typeof(BroadcastReceiverAttribute)) && t.GetCustomAttributes<IntentFilterAttribute>().Any(f => f.Actions.Contains(i.Action))) ?? Type.EmptyTypes)
-                {
-                    deliver(Application.Context, t);
-                }
+                targets.AddRange(Locked(receivers, () => receivers.ToArray()).Where(r => r.filter.Actions.Contains(i.Action)).Select(r => (r.context, (Type)null, r.receiver)));
+                targets.AddRange(App?.GetTypes().Where(t => t.IsDefined(typeof(BroadcastReceiverAttribute)) && t.GetCustomAttributes<IntentFilterAttribute>().Any(f => f.Actions.Contains(i.Action)))
+                    .Select(t => ((Context)Application.Context, t, (BroadcastReceiver)null)) ?? []);
             }
-            foreach (var p in Packages().Where(p => p[1] == "receiver" && p[2] == i.Action && (i.Package ?? p[0]) == p[0]))
+            var others = Packages().Where(p => p[1] == "receiver" && p[2] == i.Action && (i.Package ?? p[0]) == p[0]).ToArray();
+            foreach (var p in others)
             {
-                n++;
                 if (i.Component?.PackageName == p[0] && AppType(new Intent().SetComponent(new ComponentName(Package, i.Component.ClassName)), typeof(BroadcastReceiver)) is Type t)
                 {
-                    deliver(Application.Context, t);
+                    targets.Add((Application.Context, t, null));
                 }
             }
-            if (n == 0)
+            if (targets.Count + others.Length == 0)
             {
                 Out("broadcast: " + i);
             }
-        });
+            Post(() => targets.ForEach(x => (x.r ?? (BroadcastReceiver)Activator.CreateInstance(x.t)).OnReceive(x.c, i)));
+        }
 
         static Service Service(Type t)
         {

@@ -8,6 +8,10 @@ using Android.StandIn;
 
 namespace Android.OS
 {
+    public interface IParcelable
+    {
+    }
+
     public class Bundle : Java.Lang.Object
     {
         internal readonly Dictionary<string, object> Map = new Dictionary<string, object>();
@@ -256,7 +260,7 @@ namespace Android.Text
 
 namespace Android.Net
 {
-    public class Uri : Java.Lang.Object
+    public class Uri : Java.Lang.Object, Android.OS.IParcelable
     {
         readonly string s;
 

@@ -61,14 +61,19 @@ namespace MobileSMARTS.Tests
         }
 
         [Fact]
-        public void ChangeDatabaseOpensTheOtherOneAndExitAsksThenRunsTheExitHandlerAndEnds()
+        public void ChangeDatabaseAndExitRunTheTwoStepExitHandlerOnceEach()
         {
-            using var run = Start(("Aa", Env("OnExitHandler=\"Op\"")), ("Bb", Plain));
-            var output = run.Run("wait Bb base\ntap Bb base\nwait Store\ntap Menu\ntap Change database\nwait Aa base\ntap Aa base\nwait Shop\ntap Depot\n"
-                + "wait Receipt\ntap Menu\ntap Exit\ntap No\nwait Receipt\ntap Menu\ntap Exit\ntap Yes\nwait forklift\ntap OK\nwait exit:\n");
-            LauncherRun.InOrder(output, "Store", "[Change database]", "== BaseForm \"Database selection\"", "[Receipt]", "Exit the application?",
-                "== BaseForm \"Main menu\"", "Exit the application?", "== BaseForm \"Step\"", "exit: 0");
+            const string twoSteps = "<Operation Name=\"Two\"><Action Name=\"Quiet\"/><Action Name=\"Step\" Interactive=\"true\" Text=\"Check the forklift\"/>"
+                + "<Action Name=\"Gate\" Interactive=\"true\" Text=\"Lock the gate\"/></Operation>";
+            using var run = Start(("Aa", Env("OnExitHandler=\"Two\"", "", twoSteps)), ("Bb", Plain));
+            var output = run.Run("wait Aa base\ntap Aa base\nwait Shop\ntap Depot\nwait Receipt\ntap Menu\ntap Change database\nwait forklift\ntap OK\nwait gate\ntap OK\n"
+                + "wait Bb base\ntap Bb base\nwait Store\nback\nwait Store\ntap Menu\ntap Change database\nwait Aa base\ntap Aa base\nwait Shop\ntap Depot\n"
+                + "wait Receipt\ntap Menu\ntap Exit\ntap No\nwait Receipt\ntap Menu\ntap Exit\ntap Yes\nwait forklift\ntap OK\nwait gate\ntap OK\nwait exit:\n");
+            LauncherRun.InOrder(output, "== BaseForm \"Step\"", "== BaseForm \"Gate\"", "== BaseForm \"Database selection\"", "Bob", "Store", "[Change database]",
+                "== BaseForm \"Database selection\"", "[Receipt]", "Exit the application?", "== BaseForm \"Main menu\"", "Exit the application?",
+                "== BaseForm \"Step\"", "== BaseForm \"Gate\"", "broadcast: android.intent.action.MEDIA_SCANNER_SCAN_FILE file://", "Configuration.xml", "exit: 0");
             Assert.Equal(0, run.ExitCode);
+            Assert.Equal(2, Logs(run).Split("Two: Quiet").Length - 1);
             Assert.True(File.Exists(Path.Combine(run.MainPath, "Configuration.xml")));
         }
 
@@ -91,7 +96,8 @@ namespace MobileSMARTS.Tests
             Assert.Contains("RuntimeException: crash", Logs(run));
 
             output = run.Run("wait Send\ntap Yes\nwait Store\n", "--extra", "crash=true");
-            LauncherRun.InOrder(output, "Send the logs", "started: android.intent.action.SEND", "logcat.log", "== BaseForm \"Main menu\"", "Store");
+            LauncherRun.InOrder(output, "Send the logs", "started: android.intent.action.SEND_MULTIPLE",
+                "STREAM=content://com.alnotor.android.MobileSMARTS.v3.provider/", "/Log/", "logcat.log", "flags=GrantReadUriPermission", "== BaseForm \"Main menu\"", "Store");
             Assert.True(File.Exists(Path.Combine(run.MainPath, "logcat.log")));
 
             Prefs(run, "<boolean name=\"CrashDetector.Running\" value=\"true\"/>");

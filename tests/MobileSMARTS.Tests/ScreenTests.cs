@@ -100,10 +100,16 @@ namespace MobileSMARTS.Tests
         {
             using var run = Start();
             var b = run.MainPath + "/Documents/B/";
-            File.WriteAllText(Directory.CreateDirectory(b + "Inbox").FullName + "/in.xml", "<Document><Id>in</Id><DocumentTypeName>Receipt</DocumentTypeName></Document>");
+            File.WriteAllText(Directory.CreateDirectory(b + "Inbox").FullName + "/notes.xml", "<Note>shift notes</Note>");
+            foreach (var id in new[] { "in", "mid", "zz" })
+            {
+                File.WriteAllText(b + $"Inbox/{id}.xml", $"<Document><Id>{id}</Id><DocumentTypeName>Receipt</DocumentTypeName></Document>");
+            }
             var net = "broadcast android.net.conn.CONNECTIVITY_CHANGE noConnectivity=";
-            run.Run($"wait Receipt\ntap Receipt\ntap OK\nwait Receipt\n{net}true\n{net}false\n");
-            Assert.True(File.Exists(b + "Documents/Receipt/in.xml") && !File.Exists(b + "Inbox/in.xml"));
+            run.Run($"wait Receipt\ntap Receipt\ntap OK\nwait Receipt\n{net}true\n{net}false\n{net}true\n{net}false\n");
+            Assert.All(new[] { "in", "mid", "zz" }, id => Assert.True(File.Exists(b + $"Documents/Receipt/{id}.xml") && !File.Exists(b + $"Inbox/{id}.xml")));
+            Assert.True(File.Exists(b + "Inbox/notes.xml"));
+            Assert.Contains("Inbox/notes.xml", Log(run));
             Assert.Single(Directory.GetFiles(b + "Outbox/Receipt"));
             System.Diagnostics.Process.Start("mkfifo", b + "Inbox/slow.xml").WaitForExit();
             Assert.Contains("\"Main menu\" portrait (exchange)", run.Run("wait (exchange)\n"));

@@ -14,6 +14,7 @@ namespace Alnotor.Warehouse.Compact
     {
         readonly Operation _operation;
         int _next;
+        internal ActionForm Form;
 
         ActionWorkflow(Operation operation)
         {
@@ -39,6 +40,11 @@ namespace Alnotor.Warehouse.Compact
             while (!back && _next < _operation.Actions.Count)
             {
                 var action = _operation.Actions[_next++];
+                if (action.Interactive && Form != null)
+                {
+                    Form.ShowAction(action);
+                    return;
+                }
                 if (action.Interactive)
                 {
                     ActionForm.Pending = (action, this);
@@ -47,6 +53,7 @@ namespace Alnotor.Warehouse.Compact
                 }
                 Log.Write(_operation.Name + ": " + action.Name, Log.LogType.Info);
             }
+            Form?.Close();
             FormStack.InvokeIfNeeded(() => Ended?.Invoke(this, new WorkflowEventArgs()));
         }
     }

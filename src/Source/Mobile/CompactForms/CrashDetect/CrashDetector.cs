@@ -49,10 +49,12 @@ namespace Alnotor.CompactForms.CrashDetect
                 FormStack.OwnerForm?.DumpLogcat();
                 var main = Alnotor.Warehouse.PathConfiguration.MainPath;
                 var files = Directory.GetFiles(Path.Combine(main, "Log")).Concat(Directory.GetFiles(main, "logcat.log"));
-                var intent = new Intent(Intent.ActionSend);
+                var uris = files.Select(f => (IParcelable)AndroidX.Core.Content.FileProvider.GetUriForFile(activity, activity.PackageName + ".provider", new Java.IO.File(f))).ToList();
+                var intent = new Intent(Intent.ActionSendMultiple);
                 intent.SetType("text/plain");
                 intent.PutExtra(Intent.ExtraSubject, LR.Get("Mobile SMARTS logs"));
-                intent.PutExtra(Intent.ExtraText, string.Join("\n", files));
+                intent.PutParcelableArrayListExtra(Intent.ExtraStream, uris);
+                intent.AddFlags(ActivityFlags.GrantReadUriPermission);
                 activity.StartActivity(intent);
             }
             catch (Exception ex)

@@ -62,10 +62,17 @@ namespace Alnotor.Warehouse.Compact.Exchanging
                     {
                         foreach (var file in Directory.GetFiles(inbox, "*.xml", SearchOption.AllDirectories))
                         {
-                            if (Serializer.Deserialize(File.ReadAllText(file)) is Document document)
+                            try
                             {
-                                DocumentStorage.Persist(document);
-                                File.Delete(file);
+                                if (Serializer.Deserialize(File.ReadAllText(file)) is Document document)
+                                {
+                                    DocumentStorage.Persist(document);
+                                    File.Delete(file);
+                                }
+                            }
+                            catch (Exception ex)
+                            {
+                                Log.Write("Exchange " + file, ex);
                             }
                         }
                     }

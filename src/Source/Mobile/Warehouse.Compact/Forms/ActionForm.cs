@@ -8,6 +8,7 @@ namespace Alnotor.Warehouse.Compact
         internal static (Action action, ActionWorkflow workflow) Pending;
         readonly ActionWorkflow _workflow;
         readonly ActionSession _session;
+        Android.Views.View _text;
 
         public ActionForm()
         {
@@ -16,8 +17,8 @@ namespace Alnotor.Warehouse.Compact
             if (workflow != null)
             {
                 _workflow = workflow;
-                Text = action.Name;
-                AddView(TextMarkup.CreateView(Context, action.Text ?? ""));
+                workflow.Form = this;
+                ShowAction(action);
             }
             else
             {
@@ -29,6 +30,17 @@ namespace Alnotor.Warehouse.Compact
             var ok = new Button(Context) { Text = LR.Get("OK") };
             ok.Click += (s, e) => Done(false);
             AddView(ok);
+        }
+
+        internal void ShowAction(Action action)
+        {
+            if (_text != null)
+            {
+                RemoveView(_text);
+            }
+            Text = action.Name;
+            _text = TextMarkup.CreateView(Context, action.Text ?? "");
+            AddView(_text, 0, null);
         }
 
         public override bool ProcessEnter()
@@ -50,7 +62,10 @@ namespace Alnotor.Warehouse.Compact
                 FormStack.Session["BackFinish"] = true;
             }
             _session?.End();
-            Close();
+            if (_workflow == null)
+            {
+                Close();
+            }
             _workflow?.Continue(back);
         }
     }
