@@ -8,7 +8,13 @@ namespace Alnotor.Camera
 {
     public class Device : BarcodeScanner
     {
+        public const string ScanAction = "standin.intent.action.SCAN";
+
         public static Device Current { get; set; }
+
+        public Device() : base(ScanAction)
+        {
+        }
 
         public bool IsShowing { get; private set; }
         TextView _preview;

@@ -15,6 +15,7 @@ namespace Alnotor.Devices.StandIn
 
         public override bool IsHardwareScanner => true;
         public override bool HasArrows => keypad;
+        protected override string ScanAction => Alnotor.Camera.Device.ScanAction;
     }
 
     public class PriceChecker(Context context = null) : Terminal(context)

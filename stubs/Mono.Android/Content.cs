@@ -300,7 +300,7 @@ namespace Android.Content.PM
             var lines = Device.Packages().Where(p => p[0] == packageName).ToList();
             return packageName == Device.Package ? new PackageInfo { VersionName = Device.VersionName } : lines.Count == 0 ? throw new Java.Lang.Throwable("NameNotFoundException: " + packageName) : new PackageInfo
             {
-                VersionName = lines.Select(p => p.ElementAtOrDefault(3)).FirstOrDefault(v => v != null),
+                VersionName = lines.Select(p => p.ElementAtOrDefault(3)).FirstOrDefault(v => v != null && v != "silent"),
                 Services = lines.Where(p => p[1] == "service").Select(p => new ServiceInfo { PackageName = p[0], Name = p[2] }).ToList()
             };
         }

@@ -217,6 +217,7 @@ namespace Android.StandIn
             var top = Top;
             a.Pause();
             Locked(activities, () => activities.Remove(a));
+            Locked(dialogs, () => dialogs.RemoveAll(d => d.Context == a)); // an activity's windows go with it
             if (top == a)
             {
                 Top?.Resume();
@@ -322,7 +323,7 @@ namespace Android.StandIn
                 return true;
             }
             var p = Packages().FirstOrDefault(p => p[1] == "service" && p[2] == (i.Action ?? i.Component?.ClassName) && (i.Package ?? i.Component?.PackageName ?? p[0]) == p[0]);
-            if (p != null)
+            if (p != null && p.Last() != "silent") // a line ending in "silent" is a service that never answers
             {
                 conn.OnServiceConnected(new ComponentName(p[0], p[2]), new OS.Binder());
             }

@@ -166,7 +166,8 @@ namespace Android.OS
         public static class VERSION
         {
             public static BuildVersionCodes SdkInt => (BuildVersionCodes)int.Parse(Device.Env("ANDROID_SDK", "33"));
-            public static string Release => Device.Env("ANDROID_RELEASE", (int)SdkInt >= 28 ? ((int)SdkInt - 19).ToString() : "4.4 4.4 5.0 5.1 6.0 7.0 7.1 8.0 8.1".Split()[Math.Clamp((int)SdkInt - 19, 0, 8)]);
+            public static string Release => Device.Env("ANDROID_RELEASE", (int)SdkInt > 32 ? ((int)SdkInt - 20).ToString()
+                : "1.0 1.1 1.5 1.6 2.0 2.0.1 2.1 2.2 2.3 2.3.3 3.0 3.1 3.2 4.0 4.0.3 4.1 4.2 4.3 4.4 4.4W 5.0 5.1 6.0 7.0 7.1 8.0 8.1 9 10 11 12 12".Split()[Math.Max((int)SdkInt, 1) - 1]);
         }
     }
 
@@ -287,16 +288,25 @@ namespace Android.Net.Wifi
 
         public bool IsWifiEnabled { get; private set; } = true;
         public bool SetWifiEnabled(bool enabled) => IsWifiEnabled = enabled;
-        public bool Reconnect() => true;
+        public bool Reconnect() => IsWifiEnabled;
 
+        // As on Android, a configuration without a network name is refused with -1.
         public int AddNetwork(WifiConfiguration c)
         {
+            if (string.IsNullOrEmpty(c.Ssid?.Trim('"')))
+            {
+                return -1;
+            }
             networks.Add(c);
             return networks.Count - 1;
         }
 
         public bool EnableNetwork(int id, bool disableOthers)
         {
+            if (id < 0 || id >= networks.Count || !IsWifiEnabled)
+            {
+                return false;
+            }
             Device.Out("wifi: connect " + networks[id].Ssid);
             return true;
         }

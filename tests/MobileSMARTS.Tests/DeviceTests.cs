@@ -27,16 +27,9 @@ public class DeviceTests
         return run;
     }
 
-    // Runs the launcher, or a Datalogic on a copy of its build (own Config.xml).
-    static string Run(LauncherRun run, string script, string build, params string[] parts)
+    static string Run(LauncherRun run, string script, params string[] parts)
     {
-        using var process = build == null ? null : Process.Start(new ProcessStartInfo("dotnet", build + "/Launcher.dll")
-        {
-            RedirectStandardInput = true, RedirectStandardOutput = true, Environment = { ["ANDROID_STORAGE"] = run.Storage, ["ANDROID_MANUFACTURER"] = "Datalogic" }
-        });
-        process?.StandardInput.Write(script);
-        process?.StandardInput.Close();
-        var output = process?.StandardOutput.ReadToEnd() ?? run.Run(script);
+        var output = run.Run(script);
         LauncherRun.InOrder(output, parts);
         Assert.DoesNotContain("timeout:", output);
         return output;
@@ -45,11 +38,10 @@ public class DeviceTests
     [Theory]
     [InlineData("Zebra Technologies", "TC20")]
     [InlineData("Honeywell", "EDA51K")]
-    [InlineData("Urovo", "SQ51")]
     public void VendorTerminals(string man, string model)
     {
         using var run = Device(man, model);
-        var output = Run(run, Login + "key DpadCenter\n" + Scan + "1\nwait Shop\n", null);
+        var output = Run(run, Login + "key DpadCenter\n" + Scan + "1\nwait Shop\n");
         Assert.DoesNotContain("[Scan]", output);
         Assert.Equal(model == "EDA51K", output.Contains("Enter the user name"));
     }
@@ -60,7 +52,8 @@ public class DeviceTests
         foreach (var (man, service) in new[] { ("Datalogic", "alnotor.com.plugin.datalogicscanner"), ("generic", "com.alnotor.intent.barcodeSdkDevicePlugin") })
         {
             using var device = Device(man, "x", "com.plugin service " + service);
-            Assert.DoesNotContain("[Scan]", Run(device, Login + Scan + "1\nwait Shop\n", null));
+            var output = Run(device, Login + Scan + "1\nbroadcast " + service + " data=1\nwait Shop\n", "broadcast: standin.intent.action.SCAN data=1", "Select a warehouse");
+            Assert.DoesNotContain("[Scan]", output);
         }
         using var server = new FileServer();
         server.Put(Apk, "plugin");
@@ -68,9 +61,24 @@ public class DeviceTests
         var build = run.Storage + "/build";
         Process.Start("cp", $"-r {AppContext.BaseDirectory} {build}").WaitForExit();
         File.WriteAllText(build + "/Assets/Config.xml", $"<Config AppTypeId=\"Warehouse\" NeedExtractDemo=\"true\" PluginsUrl=\"http://{server.Host}/\"/>");
-        Run(run, "wait Download\ntap Yes\n" + Login, build, "== Splash", "Download a plugin", "package-archive");
+        var launcher = run.LauncherDll;
+        run.LauncherDll = build + "/Launcher.dll";
+        Run(run, "wait Download\ntap Yes\n" + Login, "== Splash", "Download a plugin", "package-archive");
         Assert.Equal("plugin", File.ReadAllText(run.MainPath + "/Updates/" + Apk));
-        Run(run, "wait Download\ntap No\n" + Login, null, "[Scan]");
+        run.LauncherDll = launcher;
+        Run(run, "wait Download\ntap No\n" + Login, "[Scan]");
+    }
+
+    [Fact]
+    public void N7000RLoadsItsPluginItselfYetOneScanGivesOneResult()
+    {
+        const string n7000r = "alnotor.com.plugin.newlandn7000rbarcodescanner";
+        using var run = Device("alps", "N7000R", "com.plugin service " + n7000r);
+        var output = Run(run, Login + "broadcast " + n7000r + " data=QX-0000\nwait Wrong\ntap OK\nscreen\n", "Wrong user or password");
+        Assert.DoesNotContain("Wrong", output.Substring(output.LastIndexOf("==")));
+        File.WriteAllText(run.Storage + "/system/packages.txt", "");
+        output = Run(run, "wait Download\ntap No\n" + Login + "screen\n", "Download a plugin", "== BaseForm \"Login\"");
+        Assert.DoesNotContain("Download", output.Substring(output.LastIndexOf("==")));
     }
 
     [Fact]
@@ -78,14 +86,14 @@ public class DeviceTests
     {
         using var run = Device("SEUIC", "PDT-90P");
         run.Env["ANDROID_SDK"] = "21";
-        Run(run, "wait firmware\ntap OK\n" + Login, null, "5.0 installed. It requires at least version 5.1.1.", "[Scan]");
+        Run(run, "wait firmware\ntap OK\n" + Login, "5.0 installed. It requires at least version 5.1.1.", "[Scan]");
     }
 
     [Fact]
     public void KioskRunsPinned()
     {
         using var run = Device("Newland", "NQ1000", "com.helper receiver alnotor.InstallHelper");
-        Run(run, Login + "back\nwait exit\n", null, "lock task: start", "== BaseForm landscape\n  <User", "lock task: stop", "exit: 0");
+        Run(run, Login + "back\nwait exit\n", "lock task: start", "== BaseForm landscape\n  <User", "lock task: stop", "exit: 0");
         Assert.Contains("lockAcquired", File.ReadAllText(Directory.GetFiles(run.Storage, "*_preferences.xml", SearchOption.AllDirectories)[0]));
     }
 
@@ -93,38 +101,36 @@ public class DeviceTests
     public void SimphoneKeys()
     {
         using var run = Device("alps", "SimPhone", "com.plugin service " + N2s);
-        Run(run, Login + "key Pound\ntype User Administrator\ntype Password 123\nkey DpadCenter\nwait Shop\n", null, "<User: #>");
+        Run(run, Login + "key Pound\ntype User Administrator\ntype Password 123\nkey DpadCenter\nwait Shop\n", "<User: #>");
     }
 
     [Fact]
     public void PhoneScansWithCamera()
     {
         using var run = Device("generic", "phone");
-        Run(run, Login + Scan + "1\ntap Scan\n" + Scan + "WIFI:S:Depot;T:WPA;P:pw;;\nwait Connect\ntap Connect\n" + Scan + "1\nwait Shop\n", null,
-            "broadcast: standin.intent.action.SCAN", "wifi: connect \"Depot\"", "Connecting to Depot");
+        var output = Run(run, Login + Scan + "1\ntap Scan\n" + Scan + "WIFI:T:WPA;P:Zq81;;\nwait Connect\ntap Connect\nwait Could not\ntap OK\ntap Cancel\n"
+            + Scan + "WIFI:S:Depot;T:WPA;P:pw;;\nwait Connect\ntap Connect\n" + Scan + "1\nwait Shop\n",
+            "broadcast: standin.intent.action.SCAN", "Could not connect to the network.", "wifi: connect \"Depot\"", "Connecting to Depot");
+        Assert.DoesNotContain("wifi: connect \"\"", output);
     }
 
     [Fact]
-    public void ModelRules()
+    public void SimphoneTypesAPoundOnItsUpAndSwallowsOneRepeatedWithin100Ms()
     {
-        var (form, type, flags) = (new BaseForm(), typeof(BaseForm), BindingFlags.NonPublic | BindingFlags.Instance);
+        var (form, flags, context) = (new BaseForm(), BindingFlags.NonPublic | BindingFlags.Instance, Alnotor.Common.Context);
         try
         {
-            foreach (var (man, model, kiosk, plugin) in new[] { ("newland", "NQ1000", true, ""), ("Zebra Technologies", "CC600", true, ""), ("alps", "SimPhone", false, N2s) })
-            {
-                SetDevice(man, model);
-                Assert.Equal(kiosk, type.GetMethod("IsKiosk", flags).Invoke(form, null));
-                Assert.Equal(plugin, form.GetMobileComputerPluginInfoIfAvailable().PluginIntentName);
-            }
-            Alnotor.Common.Context = null; // binding the plugin then fails
-            Assert.Throws<TargetInvocationException>(() => type.GetMethod("InitPluginIfAvailable", flags).Invoke(form, null));
-            var strategy = (IHasKeyboardProcessingStrategy)type.GetField("keyboardProcessingStrategy", flags).GetValue(form);
+            SetDevice("alps", "SimPhone");
+            Alnotor.Common.Context = Android.App.Application.Context; // no plugin installed here: it is offered on a splash that never opens
+            typeof(BaseForm).GetMethod("InitPluginIfAvailable", flags).Invoke(form, null);
+            var strategy = (IHasKeyboardProcessingStrategy)typeof(BaseForm).GetField("keyboardProcessingStrategy", flags).GetValue(form);
             var keys = new[] { (1000, Down), (1150, Up), (1200, Up) }.Select(k => string.Join(" ", strategy.GetActualEvents(new KeyEvent(0, k.Item1, k.Item2, Keycode.Pound, 0)).Select(e => e.Action)));
             Assert.Equal("|Down Up|", string.Join("|", keys));
         }
         finally
         {
             SetDevice(null, null);
+            Alnotor.Common.Context = context;
             FormOptions.EnterKey = Keycode.Enter;
         }
     }

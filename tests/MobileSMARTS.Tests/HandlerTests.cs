@@ -25,22 +25,13 @@ namespace MobileSMARTS.Tests
             return run;
         }
 
-        static void Prefs(LauncherRun run, string items)
-        {
-            const string package = "com.alnotor.android.MobileSMARTS.v3";
-            var dir = Directory.CreateDirectory($"{run.Storage}/data/{package}/shared_prefs").FullName;
-            File.WriteAllText($"{dir}/{package}_preferences.xml", $"<map>{items}</map>");
-        }
-
-        static string Logs(LauncherRun run) => string.Concat(Directory.GetFiles(run.MainPath + "/Log").Select(File.ReadAllText));
-
         [Fact]
         public void StartHandlerShowsItsInteractiveActionLogsTheOtherAndGoesOnToLogin()
         {
             using var run = Start(("Hb", Env("OnStartHandler=\"Op\"", "", Bob)));
             var output = run.Run("wait forklift\ntap OK\nwait <User\n");
             LauncherRun.InOrder(output, "== BaseForm \"Step\"", "Check the forklift", "[OK]", "== BaseForm \"Login\"");
-            Assert.Contains("Op: Quiet", Logs(run));
+            Assert.Contains("Op: Quiet", run.Logs());
         }
 
         [Fact]
@@ -73,7 +64,7 @@ namespace MobileSMARTS.Tests
                 "== BaseForm \"Database selection\"", "[Receipt]", "Exit the application?", "== BaseForm \"Main menu\"", "Exit the application?",
                 "== BaseForm \"Step\"", "== BaseForm \"Gate\"", "broadcast: android.intent.action.MEDIA_SCANNER_SCAN_FILE file://", "Configuration.xml", "exit: 0");
             Assert.Equal(0, run.ExitCode);
-            Assert.Equal(2, Logs(run).Split("Two: Quiet").Length - 1);
+            Assert.Equal(2, run.Logs().Split("Two: Quiet").Length - 1);
             Assert.True(File.Exists(Path.Combine(run.MainPath, "Configuration.xml")));
         }
 
@@ -89,18 +80,18 @@ namespace MobileSMARTS.Tests
         public void CrashRestartsWithAutoRunAndTheNextLaunchOffersToSendTheLogs()
         {
             using var run = Start(("Bb", Plain));
-            Prefs(run, "<boolean name=\"autoRun\" value=\"true\"/>");
+            run.WritePreferences("<boolean name=\"autoRun\" value=\"true\"/>");
             var output = run.Run("wait Store\ncrash\n");
             LauncherRun.InOrder(output, "Store", "alarm: ", "BaseForm crash=true", "exit: 2");
             Assert.Equal(2, run.ExitCode);
-            Assert.Contains("RuntimeException: crash", Logs(run));
+            Assert.Contains("RuntimeException: crash", run.Logs());
 
             output = run.Run("wait Send\ntap Yes\nwait Store\n", "--extra", "crash=true");
             LauncherRun.InOrder(output, "Send the logs", "started: android.intent.action.SEND_MULTIPLE",
                 "STREAM=content://com.alnotor.android.MobileSMARTS.v3.provider/", "/Log/", "logcat.log", "flags=GrantReadUriPermission", "== BaseForm \"Main menu\"", "Store");
             Assert.True(File.Exists(Path.Combine(run.MainPath, "logcat.log")));
 
-            Prefs(run, "<boolean name=\"CrashDetector.Running\" value=\"true\"/>");
+            run.WritePreferences("<boolean name=\"CrashDetector.Running\" value=\"true\"/>");
             output = run.Run("wait Send\ntap No\nwait Store\n");
             LauncherRun.InOrder(output, "Send the logs", "== BaseForm \"Main menu\"", "Store");
             Assert.DoesNotContain("started:", output);

@@ -16,8 +16,6 @@ namespace MobileSMARTS.Tests
 
         static string Link(LauncherRun run, string script, string url) => run.Run(script, "--action", "android.intent.action.VIEW", "--data", url);
 
-        static string Logs(LauncherRun run) => string.Concat(Directory.GetFiles(run.MainPath + "/Log").Select(File.ReadAllText));
-
         static LauncherRun NewRun()
         {
             var run = new LauncherRun();
@@ -51,9 +49,9 @@ namespace MobileSMARTS.Tests
             using var run = NewRun();
             Assert.Contains(LoginForm, Link(run, "wait <User\n", $"mobilesmarts://{server.Host}/Shop"));
             Assert.False(File.Exists(run.MainPath + "/Apps/Shop.xml"));
-            Assert.DoesNotContain(Error, Logs(run));
+            Assert.DoesNotContain(Error, run.Logs());
             Assert.Contains(LoginForm, Link(run, "wait <User\n", "mobilesmarts://127.0.0.1:port/Shop"));
-            Assert.Contains(Error, Logs(run));
+            Assert.Contains(Error, run.Logs());
         }
 
         [Fact]

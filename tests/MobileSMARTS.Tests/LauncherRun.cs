@@ -19,7 +19,10 @@ namespace MobileSMARTS.Tests
 
         public string MainPath => Path.Combine(Storage, "Android/data/com.alnotor.android.MobileSMARTS.v3/files/MobileSMARTS");
 
-        static string LauncherDll
+        // The launcher build to run; a test may point it at a copy with its own assets.
+        public string LauncherDll { get; set; } = DefaultLauncherDll;
+
+        static string DefaultLauncherDll
         {
             get
             {
@@ -87,6 +90,17 @@ namespace MobileSMARTS.Tests
             File.WriteAllText(Path.Combine(MainPath, "Apps", id + ".xml"), $"<AppInstanceInfo><Id>{id}</Id><Name>{id} base</Name><AppTypeId>Warehouse</AppTypeId>"
                 + $"<ConfigurationPath>{folder}</ConfigurationPath><DocumentsPath>{folder}</DocumentsPath>{extra}</AppInstanceInfo>");
             return folder;
+        }
+
+        // What the app wrote to its log files.
+        public string Logs() => string.Concat(Directory.GetFiles(Path.Combine(MainPath, "Log")).Select(File.ReadAllText));
+
+        // Writes the app's preferences, as an earlier launch would have left them.
+        public void WritePreferences(string items)
+        {
+            const string package = "com.alnotor.android.MobileSMARTS.v3";
+            var dir = Directory.CreateDirectory(Path.Combine(Storage, "data", package, "shared_prefs")).FullName;
+            File.WriteAllText(Path.Combine(dir, package + "_preferences.xml"), $"<map>{items}</map>");
         }
 
         // Asserts that the parts stand in the output in this order.

@@ -15,14 +15,11 @@ namespace MobileSMARTS.Tests
             run.AddDatabase("B", "<Environment OnStartHandler='Hi'><User Id='1' Name='U' Password='' Group='G'><Warehouse Id='1'/></User>"
                 + $"<Warehouse Id='1' Name='W'/><Group Name='G'><DocumentType Name='Receipt'/></Group>{extra.Replace("{main}", run.MainPath)}</Environment>");
             File.WriteAllText(run.MainPath + "/Configuration.xml", $"<configuration><style {style}/></configuration>");
-            var dir = Directory.CreateDirectory(Path.Combine(run.Storage, "data", Pkg, "shared_prefs")).FullName;
-            File.WriteAllText(Path.Combine(dir, Pkg + "_preferences.xml"), $"<map>{prefs}</map>");
+            run.WritePreferences(prefs);
             return run;
         }
 
         static string Header(string o) => o.Substring(o.LastIndexOf("==")).Split('\n')[0];
-
-        static string Log(LauncherRun run) => string.Concat(Directory.GetFiles(run.MainPath + "/Log").Select(File.ReadAllText));
 
         [Theory]
         [InlineData("ScreenOrientation='Landscape'", "", "", "Main menu\" landscape")]
@@ -83,7 +80,7 @@ namespace MobileSMARTS.Tests
         {
             using var run = Start();
             run.Run("wait Receipt\nbroadcast android.intent.action.SCREEN_OFF\nbroadcast android.intent.action.SCREEN_ON\n");
-            LauncherRun.InOrder(Log(run), "Screen Off!", "Screen On!");
+            LauncherRun.InOrder(run.Logs(), "Screen Off!", "Screen On!");
         }
 
         [Fact]
@@ -92,7 +89,7 @@ namespace MobileSMARTS.Tests
             using var run = Start();
             var usb = "broadcast android.hardware.usb.action.USB_STATE connected=true\n";
             Assert.Equal(2, run.Run("wait Receipt\n" + usb + usb).Split("SCAN_FILE file://" + run.MainPath + "/Apps/B.xml").Length);
-            Assert.Equal(3, Log(run).Split("usbConnected True").Length);
+            Assert.Equal(3, run.Logs().Split("usbConnected True").Length);
         }
 
         [Fact]
@@ -109,7 +106,7 @@ namespace MobileSMARTS.Tests
             run.Run($"wait Receipt\ntap Receipt\ntap OK\nwait Receipt\n{net}true\n{net}false\n{net}true\n{net}false\n");
             Assert.All(new[] { "in", "mid", "zz" }, id => Assert.True(File.Exists(b + $"Documents/Receipt/{id}.xml") && !File.Exists(b + $"Inbox/{id}.xml")));
             Assert.True(File.Exists(b + "Inbox/notes.xml"));
-            Assert.Contains("Inbox/notes.xml", Log(run));
+            Assert.Contains("Inbox/notes.xml", run.Logs());
             Assert.Single(Directory.GetFiles(b + "Outbox/Receipt"));
             System.Diagnostics.Process.Start("mkfifo", b + "Inbox/slow.xml").WaitForExit();
             Assert.Contains("\"Main menu\" portrait (exchange)", run.Run("wait (exchange)\n"));

@@ -1,13 +1,29 @@
 using System;
+
 using Android.Content;
 using Android.Content.PM;
+
 using Alnotor.CompactForms;
 
 namespace Alnotor.Barcoding
 {
     public static class CommonDevice
     {
-        public static MobileComputer Current { get; set; }
+        static MobileComputer _current;
+
+        // A replaced device is released, so that only the current one delivers scans.
+        public static MobileComputer Current
+        {
+            get => _current;
+            set
+            {
+                if (_current != value)
+                {
+                    _current?.Dispose();
+                }
+                _current = value;
+            }
+        }
 
         public static void DisposeAll()
         {
@@ -41,13 +57,16 @@ namespace Alnotor.Barcoding
         public virtual ScreenOrientation? PreferredScreenOrientation => null;
         public virtual object Scanner => scanner;
 
+        // The broadcast that brings this device's barcodes.
+        protected virtual string ScanAction => null;
+
         public event EventHandler<ScanEventArgs> PreviewScan;
 
         public virtual void TurnOnScanner()
         {
             if (scanner == null)
             {
-                scanner = new BarcodeScanner();
+                scanner = new BarcodeScanner(ScanAction);
                 scanner.Scan += (s, e) => OnScan(e.BarcodeData.Data);
             }
             scanner.TurnOn();
@@ -89,6 +108,13 @@ namespace Alnotor.Barcoding
 
     public class BarcodeScanner : BroadcastReceiver
     {
+        readonly string _action;
+
+        public BarcodeScanner(string action)
+        {
+            _action = action;
+        }
+
         public bool IsTurnedOn { get; private set; }
 
         public event EventHandler<ScanEventArgs> Scan;
@@ -97,7 +123,7 @@ namespace Alnotor.Barcoding
         {
             if (!IsTurnedOn)
             {
-                Common.Context.RegisterReceiver(this, new IntentFilter("standin.intent.action.SCAN"));
+                Common.Context.RegisterReceiver(this, new IntentFilter(_action));
                 IsTurnedOn = true;
             }
         }

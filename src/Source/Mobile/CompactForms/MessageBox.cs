@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+
 using Android.App;
 using Android.Content;
 using Android.Views;
@@ -50,7 +51,14 @@ namespace Alnotor.CompactForms
         {
             var context = owner ?? FormStack.OwnerForm;
             var builder = new AlertDialog.Builder(context).SetTitle(caption).SetCancelable(false);
-            _ = TextMarkup.HasLinks(text) ? builder.SetView(TextMarkup.CreateView(context, text)) : builder.SetMessage(text);
+            if (TextMarkup.HasLinks(text))
+            {
+                builder.SetView(TextMarkup.CreateView(context, text));
+            }
+            else
+            {
+                builder.SetMessage(text);
+            }
             var results = buttons == MessageBoxButtons.OK ? new[] { DialogResult.OK } : buttons == MessageBoxButtons.OKCancel ? new[] { DialogResult.OK, DialogResult.Cancel }
                 : buttons == MessageBoxButtons.YesNo ? new[] { DialogResult.Yes, DialogResult.No } : new[] { DialogResult.Yes, DialogResult.No, DialogResult.Cancel };
             for (int i = 0; i < results.Length; i++)
@@ -58,7 +66,18 @@ namespace Alnotor.CompactForms
                 var r = results[i];
                 var label = buttonTexts != null && i < buttonTexts.Length ? buttonTexts[i] : LR.Get(r.ToString());
                 EventHandler<DialogClickEventArgs> click = (s, e) => result?.Invoke(r);
-                _ = i == 0 ? builder.SetPositiveButton(label, click) : i == 1 ? builder.SetNegativeButton(label, click) : builder.SetNeutralButton(label, click);
+                if (i == 0)
+                {
+                    builder.SetPositiveButton(label, click);
+                }
+                else if (i == 1)
+                {
+                    builder.SetNegativeButton(label, click);
+                }
+                else
+                {
+                    builder.SetNeutralButton(label, click);
+                }
             }
             builder.Show();
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Text.RegularExpressions;
+
 using Android.Content;
 using Android.Views;
 using Android.Widget;

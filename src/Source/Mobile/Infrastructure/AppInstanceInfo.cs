@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+
 using Alnotor.DataExchanging;
 using Alnotor.Warehouse;
 

@@ -1,6 +1,8 @@
 using System;
+
 using Android.Content;
 using Android.Views;
+
 using Alnotor.CompactForms;
 using Alnotor.DataExchanging;
 

@@ -6,10 +6,12 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
+
 using Android.App;
 using Android.Content;
 using Android.Content.PM;
 using Android.Preferences;
+
 using Alnotor.Barcoding;
 using Alnotor.CompactForms;
 using Alnotor.Infrastructure;
@@ -214,10 +216,12 @@ namespace Alnotor.Warehouse.Compact
         {
             try
             {
-                using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
-                var data = client.GetByteArrayAsync("http://" + info.MSServerAddress + "/" + info.Id + "/Environment.xml").Result;
-                Directory.CreateDirectory(info.ConfigurationPath);
-                File.WriteAllBytes(envFile, data);
+                using (var client = new HttpClient { Timeout = TimeSpan.FromSeconds(10) })
+                {
+                    var data = client.GetByteArrayAsync("http://" + info.MSServerAddress + "/" + info.Id + "/Environment.xml").Result;
+                    Directory.CreateDirectory(info.ConfigurationPath);
+                    File.WriteAllBytes(envFile, data);
+                }
             }
             catch (Exception ex)
             {
@@ -363,14 +367,16 @@ namespace Alnotor.Warehouse.Compact
             {
                 while (true)
                 {
-                    using var client = _listener.AcceptTcpClient();
-                    IsPanelConnected = true;
-                    var buffer = new byte[1024];
-                    var stream = client.GetStream();
-                    while (stream.Read(buffer, 0, buffer.Length) > 0)
+                    using (var client = _listener.AcceptTcpClient())
                     {
+                        IsPanelConnected = true;
+                        var buffer = new byte[1024];
+                        var stream = client.GetStream();
+                        while (stream.Read(buffer, 0, buffer.Length) > 0)
+                        {
+                        }
+                        IsPanelConnected = false;
                     }
-                    IsPanelConnected = false;
                 }
             }
             catch (Exception)

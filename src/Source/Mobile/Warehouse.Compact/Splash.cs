@@ -1,4 +1,5 @@
 using System.Threading;
+
 using Android.App;
 using Android.OS;
 using Android.Widget;

@@ -4,8 +4,10 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Xml.Serialization;
+
 using Android.App;
 using Android.Widget;
+
 using Alnotor.DataExchanging;
 
 namespace Alnotor.Warehouse

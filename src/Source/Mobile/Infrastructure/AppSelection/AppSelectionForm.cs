@@ -1,5 +1,7 @@
 using System.Linq;
+
 using Android.Widget;
+
 using Alnotor.CompactForms;
 
 namespace Alnotor.Infrastructure.AppSelection

@@ -1,4 +1,5 @@
 using Android.Content;
+
 using Alnotor;
 using Alnotor.Warehouse.Compact.Services;
 

@@ -1,6 +1,7 @@
 using Android.App;
 using Android.Content;
 using Android.Preferences;
+
 using Alnotor.Warehouse.Compact;
 
 namespace MobileSMARTS

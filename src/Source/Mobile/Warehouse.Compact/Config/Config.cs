@@ -2,7 +2,9 @@ using System;
 using System.IO;
 using System.Reflection;
 using System.Xml.Linq;
+
 using Android.Content.Res;
+
 using Alnotor.Infrastructure;
 
 namespace Alnotor.Warehouse.Compact.Config
@@ -25,12 +27,14 @@ namespace Alnotor.Warehouse.Compact.Config
             var config = new Config();
             try
             {
-                using var stream = Assets.Open("Config.xml");
-                var root = XDocument.Load(stream).Root;
-                config.AppTypeId = (string)root.Attribute("AppTypeId");
-                config.NeedExtractDemo = (bool?)root.Attribute("NeedExtractDemo") ?? false;
-                config.NeedDeviceId = (bool?)root.Attribute("NeedDeviceId") ?? false;
-                config.PluginsUrl = (string)root.Attribute("PluginsUrl");
+                using (var stream = Assets.Open("Config.xml"))
+                {
+                    var root = XDocument.Load(stream).Root;
+                    config.AppTypeId = (string)root.Attribute("AppTypeId");
+                    config.NeedExtractDemo = (bool?)root.Attribute("NeedExtractDemo") ?? false;
+                    config.NeedDeviceId = (bool?)root.Attribute("NeedDeviceId") ?? false;
+                    config.PluginsUrl = (string)root.Attribute("PluginsUrl");
+                }
             }
             catch (Exception ex)
             {
@@ -79,9 +83,11 @@ namespace Alnotor.Warehouse.Compact.Config
                     CopyAssets(asset, target);
                     continue;
                 }
-                using var input = Assets.Open(asset);
-                using var output = File.Create(target);
-                input.CopyTo(output);
+                using (var input = Assets.Open(asset))
+                using (var output = File.Create(target))
+                {
+                    input.CopyTo(output);
+                }
             }
         }
 
@@ -93,10 +99,12 @@ namespace Alnotor.Warehouse.Compact.Config
                 {
                     if (name.EndsWith(".dll", StringComparison.OrdinalIgnoreCase))
                     {
-                        using var input = Assets.Open("Extensions/" + name);
-                        using var memory = new MemoryStream();
-                        input.CopyTo(memory);
-                        Assembly.Load(memory.ToArray());
+                        using (var input = Assets.Open("Extensions/" + name))
+                        using (var memory = new MemoryStream())
+                        {
+                            input.CopyTo(memory);
+                            Assembly.Load(memory.ToArray());
+                        }
                     }
                 }
             }

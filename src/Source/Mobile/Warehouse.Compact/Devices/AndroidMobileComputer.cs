@@ -1,5 +1,6 @@
 using Android.Content.PM;
 using AndroidX.Core.Content;
+
 using Alnotor.Barcoding;
 using Alnotor.CompactForms;
 

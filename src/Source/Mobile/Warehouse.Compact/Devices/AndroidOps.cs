@@ -1,4 +1,5 @@
 using System.IO;
+
 using Android.Content;
 using AndroidX.Core.Content;
 

@@ -6,8 +6,10 @@ using System.Linq;
 using System.Net;
 using System.Threading;
 using System.Xml.Serialization;
+
 using Android.Content.PM;
 using Android.Preferences;
+
 using Alnotor.CompactForms;
 
 namespace Alnotor.Warehouse.Compact

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+
 using Android.OS;
+
 using Alnotor.DataExchanging;
 
 namespace Alnotor.Warehouse.Compact.Exchanging

@@ -1,6 +1,8 @@
 using System;
+
 using Android.Text;
 using Android.Widget;
+
 using Alnotor.Barcoding;
 using Alnotor.CompactForms;
 

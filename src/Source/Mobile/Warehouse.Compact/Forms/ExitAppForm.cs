@@ -1,4 +1,5 @@
 using Android.Widget;
+
 using Alnotor.CompactForms;
 
 namespace Alnotor.Warehouse.Compact

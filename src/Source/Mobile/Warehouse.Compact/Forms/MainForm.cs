@@ -1,5 +1,7 @@
 using System;
+
 using Android.Widget;
+
 using Alnotor.CompactForms;
 using Alnotor.DataExchanging;
 

@@ -1,7 +1,9 @@
 using System.Threading;
+
 using Android.App;
 using Android.Content;
 using Android.OS;
+
 using Alnotor.Warehouse.Compact.Exchanging;
 
 namespace Alnotor.Warehouse.Compact.Services

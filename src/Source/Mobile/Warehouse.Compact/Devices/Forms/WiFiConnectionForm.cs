@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
+
 using Android.Net.Wifi;
 using Android.Widget;
+
 using Alnotor.Barcoding;
 using Alnotor.CompactForms;
 

@@ -1,22 +1,27 @@
 using System;
 using System.Threading;
+
 using Android.Content;
 using Android.Content.PM;
 using Android.OS;
+
 using Alnotor.Barcoding;
 
 namespace Alnotor.Warehouse.Compact.Plugins
 {
-    public class PluginBarcodeMobileComputer : MobileComputer
+    public class PluginBarcodeMobileComputer(string intentName) : MobileComputer
     {
         readonly Connection connection = new Connection();
+
+        // The plugin app sends the barcodes it reads under its own intent name.
+        protected override string ScanAction => intentName;
 
         public override bool IsHardwareScanner => true;
         public override bool IsConnected => connection.Connected.WaitOne(0);
 
         public static PluginBarcodeMobileComputer ConnectPluginMobileComputer(string intentName)
         {
-            var computer = new PluginBarcodeMobileComputer();
+            var computer = new PluginBarcodeMobileComputer(intentName);
             var services = Common.Context.PackageManager.QueryIntentServices(new Intent(intentName), PackageInfoFlags.Services);
             if (services.Count > 0)
             {

@@ -2,8 +2,10 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+
 using Android.Content;
 using Android.Content.PM;
+
 using Alnotor.CompactForms;
 
 namespace Alnotor.Warehouse.Compact.Plugins
@@ -17,9 +19,17 @@ namespace Alnotor.Warehouse.Compact.Plugins
             return Common.Context.PackageManager.QueryIntentServices(new Intent(intentName), PackageInfoFlags.Services).Count > 0;
         }
 
+        static (string intentName, string fileName)? _pluginInfo;
+
+        // Only a plugin file that the app carries can be deployed from it. The form is asked once, and only then:
+        // for some models asking it loads the plugin again.
         public static string[] NotFoundPlugins()
         {
-            var (intentName, fileName) = FormStack.OwnerForm.GetMobileComputerPluginInfoIfAvailable();
+            if (Common.Context.Assets.List(PluginsAssetsDir).Length == 0)
+            {
+                return new string[0];
+            }
+            var (intentName, fileName) = _pluginInfo ??= FormStack.OwnerForm.GetMobileComputerPluginInfoIfAvailable();
             if (string.IsNullOrEmpty(intentName) || FindPlugins(intentName))
             {
                 return new string[0];
