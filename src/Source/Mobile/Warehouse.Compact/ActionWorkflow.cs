@@ -42,15 +42,17 @@ namespace Alnotor.Warehouse.Compact
             while (!back && _next < _operation.Actions.Count)
             {
                 var action = _operation.Actions[_next++];
-                if (action.Interactive && Form != null)
-                {
-                    Form.ShowAction(action);
-                    return;
-                }
                 if (action.Interactive)
                 {
-                    ActionForm.Pending = (action, this);
-                    FormStack.Show(typeof(ActionForm));
+                    if (Form != null)
+                    {
+                        Form.ShowAction(action);
+                    }
+                    else
+                    {
+                        ActionForm.Pending = (action, this);
+                        FormStack.Show(typeof(ActionForm));
+                    }
                     return;
                 }
                 Log.Write(_operation.Name + ": " + action.Name, Log.LogType.Info);

@@ -67,7 +67,10 @@ namespace Alnotor.Warehouse.Compact
             {
                 Close();
             }
-            _workflow?.Continue(back);
+            else
+            {
+                _workflow.Continue(back);
+            }
         }
     }
 }
