@@ -70,7 +70,7 @@ public class DeviceTests
     }
 
     [Fact]
-    public void N7000RLoadsItsPluginItselfYetOneScanGivesOneResult()
+    public void N7000RLoadsItsPluginOnceAndAsksOnceWhenItIsMissing()
     {
         const string n7000r = "alnotor.com.plugin.newlandn7000rbarcodescanner";
         using var run = Device("alps", "N7000R", "com.plugin service " + n7000r);
@@ -78,6 +78,8 @@ public class DeviceTests
         Assert.DoesNotContain("Wrong", output.Substring(output.LastIndexOf("==")));
         File.WriteAllText(run.Storage + "/system/packages.txt", "");
         output = Run(run, "wait Download\ntap No\n" + Login + "screen\n", "Download a plugin", "== BaseForm \"Login\"");
+        // One question on the splash, not one per load.
+        Assert.Equal(2, output.Substring(0, output.IndexOf("\n==", StringComparison.Ordinal)).Split("-- dialog").Length);
         Assert.DoesNotContain("Download", output.Substring(output.LastIndexOf("==")));
     }
 

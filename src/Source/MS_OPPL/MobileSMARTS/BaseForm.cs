@@ -402,8 +402,9 @@ namespace Alnotor.Warehouse.Compact
                     }
                 }
             }
-            catch (System.Exception)
+            catch (System.Exception ex)
             {
+                Log.Write(LR.Get("Error when scanning the database barcode."), ex);
             }
             return result;
         }
@@ -1022,8 +1023,9 @@ namespace Alnotor.Warehouse.Compact
                                                     CheckUpdate.DownloadComplete += CheckUpdate_DownloadComplete;
                                                     CheckUpdate.Download(plug.FilePath, updateFilePath);
                                                 }
-                                                catch
+                                                catch (Exception ex)
                                                 {
+                                                    CheckUpdate_DownloadComplete(null, new AsyncCompletedEventArgs(ex, false, null));
                                                 }
                                                 finally
                                                 {
@@ -1092,8 +1094,9 @@ namespace Alnotor.Warehouse.Compact
                     CheckUpdate.DownloadComplete += CheckUpdate_DownloadComplete;
                     CheckUpdate.DownloadChunked(plug.FilePath, updateFilePath, token);
                 }
-                catch
+                catch (Exception ex)
                 {
+                    CheckUpdate_DownloadComplete(null, new AsyncCompletedEventArgs(ex, false, null));
                 }
 
             }
@@ -2791,7 +2794,10 @@ namespace Alnotor.Warehouse.Compact
             }
 
             UnregisterReceiver(_connectionCheckState);
-            UnregisterReceiver(screenLockReceiver);
+            if (registered)
+            {
+                UnregisterReceiver(screenLockReceiver);
+            }
             UnregisterReceiver(_usbCheckState);
             if (MainApp.IsDebug)
             {
@@ -3492,7 +3498,6 @@ namespace Alnotor.Warehouse.Compact
                         case "atol smart.pro":
                             pluginIntentName = "alnotor.com.plugin.AtolSmartProbarcodescanner";
                             pluginPackageName = "com.alnotor.android.MobileSMARTS.v3.AtolSmartPro.apk";
-                            LoadPlugin(pluginIntentName, pluginPackageName, System.Threading.Timeout.InfiniteTimeSpan);
                             break;
                         case "simphone":
                             pluginIntentName = "alnotor.com.plugin.newlandn2sbarcodescanner";
@@ -3510,7 +3515,6 @@ namespace Alnotor.Warehouse.Compact
                         case "n7000r":
                             pluginIntentName = "alnotor.com.plugin.newlandn7000rbarcodescanner";
                             pluginPackageName = "com.alnotor.android.MobileSMARTS.v3.NewlandN7000R.apk";
-                            LoadPlugin(pluginIntentName, pluginPackageName, System.Threading.Timeout.InfiniteTimeSpan);
                             break;
                     }
                     break;
@@ -3977,13 +3981,13 @@ namespace Alnotor.Warehouse.Compact
 
         class LockReceiver : BroadcastReceiver
         {
-            private WeakReference<System.Action> registerLock;
+            private System.Action registerLock;
 
             public LockReceiver (System.Action action)
             {
                 if (action != null)
                 {
-                    registerLock = new WeakReference<System.Action>(action);
+                    registerLock = action;
                 }
                     
             }
@@ -4003,9 +4007,9 @@ namespace Alnotor.Warehouse.Compact
 
                     }
 
-                    if (resultFlag && registerLock != null && registerLock.TryGetTarget(out var lockAction) && lockAction != null)
+                    if (resultFlag && registerLock != null)
                     {
-                        lockAction();
+                        registerLock();
                     }
                 }
             }

@@ -46,6 +46,13 @@ namespace Alnotor
                 }
                 catch (Exception e)
                 {
+                    try
+                    {
+                        _writer?.Dispose();
+                    }
+                    catch (Exception)
+                    {
+                    }
                     _writer = null;
                     LogCat("Log file write failed: " + e.Message, Tag, LogType.Error);
                 }

@@ -66,7 +66,13 @@ namespace Alnotor.CompactForms
 
         public void Hide() => SetVisible(false);
 
-        void SetVisible(bool visible) => FormStack.InvokeIfNeeded(() => _button?.Visibility = visible ? ViewStates.Visible : ViewStates.Gone);
+        void SetVisible(bool visible) => FormStack.InvokeIfNeeded(() =>
+        {
+            if (_button != null)
+            {
+                _button.Visibility = visible ? ViewStates.Visible : ViewStates.Gone;
+            }
+        });
 
         public void SetFloatingButtonDrawable(Drawable drawable)
         {

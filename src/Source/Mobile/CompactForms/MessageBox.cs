@@ -102,6 +102,7 @@ namespace Alnotor.CompactForms
     public class ProgressMessage
     {
         readonly string _text, _cancelText;
+        readonly bool _cancelable;
         readonly System.Action _onCancel;
         bool _indeterminate;
         int _value;
@@ -117,6 +118,7 @@ namespace Alnotor.CompactForms
         {
             _text = text;
             _indeterminate = indeterminate;
+            _cancelable = cancelable;
             _cancelText = cancelText;
             _onCancel = onCancel;
         }
@@ -149,7 +151,7 @@ namespace Alnotor.CompactForms
                 var panel = new LinearLayout(context) { Orientation = Orientation.Vertical };
                 panel.AddView(_bar = new ProgressBar(context) { Max = 100 });
                 panel.AddView(_percent = new TextView(context));
-                var builder = new AlertDialog.Builder(context).SetMessage(_text).SetView(panel).SetCancelable(false);
+                var builder = new AlertDialog.Builder(context).SetMessage(_text).SetView(panel).SetCancelable(_cancelable);
                 if (_onCancel != null)
                 {
                     builder.SetNegativeButton(_cancelText ?? LR.Get("Cancel"), (s, e) => _onCancel());

@@ -96,6 +96,7 @@ namespace Alnotor.Warehouse.Compact
             catch (Exception ex)
             {
                 Log.Write("ActionSession.End", ex);
+                MessageBox.Show(LR.Get("The document was not saved: ") + ex.Message);
             }
         }
     }

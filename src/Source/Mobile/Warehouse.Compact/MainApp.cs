@@ -372,7 +372,13 @@ namespace Alnotor.Warehouse.Compact
                         IsPanelConnected = true;
                         var buffer = new byte[1024];
                         var stream = client.GetStream();
-                        while (stream.Read(buffer, 0, buffer.Length) > 0)
+                        try
+                        {
+                            while (stream.Read(buffer, 0, buffer.Length) > 0)
+                            {
+                            }
+                        }
+                        catch (IOException)
                         {
                         }
                         IsPanelConnected = false;

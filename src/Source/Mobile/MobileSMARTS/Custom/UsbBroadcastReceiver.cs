@@ -35,8 +35,9 @@ namespace MobileSMARTS
 		        
                 Log.Write("usbConnected " + Common.IsUsbConnected, Log.LogType.Debug);
 		    }
-		    catch
+		    catch (Exception ex)
 		    {
+		        Log.Write("UsbBroadcastReceiver", ex);
 		    }
 		}
 	}

@@ -12,6 +12,7 @@ namespace Alnotor.Warehouse.Compact.Plugins
     public class PluginBarcodeMobileComputer(string intentName) : MobileComputer
     {
         readonly Connection connection = new Connection();
+        bool bound;
 
         // The plugin app sends the barcodes it reads under its own intent name.
         protected override string ScanAction => intentName;
@@ -28,6 +29,7 @@ namespace Alnotor.Warehouse.Compact.Plugins
                 var intent = new Intent(intentName);
                 intent.SetComponent(new ComponentName(services[0].ServiceInfo.PackageName, services[0].ServiceInfo.Name));
                 Common.Context.BindService(intent, computer.connection, Bind.AutoCreate);
+                computer.bound = true;
             }
             else
             {
@@ -49,9 +51,10 @@ namespace Alnotor.Warehouse.Compact.Plugins
         public override void Dispose()
         {
             base.Dispose();
-            if (IsConnected)
+            if (bound)
             {
                 Common.Context.UnbindService(connection);
+                bound = false;
                 connection.Connected.Reset();
             }
         }

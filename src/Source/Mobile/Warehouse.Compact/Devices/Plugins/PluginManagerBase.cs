@@ -21,8 +21,7 @@ namespace Alnotor.Warehouse.Compact.Plugins
 
         static (string intentName, string fileName)? _pluginInfo;
 
-        // Only a plugin file that the app carries can be deployed from it. The form is asked once, and only then:
-        // for some models asking it loads the plugin again.
+        // Only a plugin file that the app carries can be deployed from it. The form is asked once, and only then.
         public static string[] NotFoundPlugins()
         {
             if (Common.Context.Assets.List(PluginsAssetsDir).Length == 0)
