@@ -579,15 +579,15 @@ namespace Alnotor.Warehouse.Compact
                 if (!dm.IsLockTaskPermitted(PackageName))
                 {
                     Intent IntentReSetDevice = new Intent("alnotor.InstallHelper");
-                    var rslvners = this.PackageManager.QueryBroadcastReceivers(IntentReSetDevice, PackageInfoFlags.Receivers);
+                    var resolvers = this.PackageManager.QueryBroadcastReceivers(IntentReSetDevice, PackageInfoFlags.Receivers);
                     //если ничего не нашли, то и смысла пытаться выдавать разрешение нет
 
                     var packageSet = false;
 
 
-                    if (rslvners != null && rslvners.Count > 0)
+                    if (resolvers != null && resolvers.Count > 0)
                     {                      
-                        var ri = rslvners[0];
+                        var ri = resolvers[0];
                         ComponentName cnReSetDevice = new ComponentName(ri.ActivityInfo.PackageName, "alnotor.warehouse.compact.InstallHelperReceiver");
                         IntentReSetDevice.SetPackage(ri.ActivityInfo.PackageName);
                         IntentReSetDevice.SetComponent(cnReSetDevice);
@@ -603,11 +603,11 @@ namespace Alnotor.Warehouse.Compact
 
                     if (packageSet)
                     {
-                        rslvners = this.PackageManager.QueryIntentServices(IntentReSetDevice, PackageInfoFlags.Services);
+                        resolvers = this.PackageManager.QueryIntentServices(IntentReSetDevice, PackageInfoFlags.Services);
                         Intent eintent = new Intent(IntentReSetDevice);
-                        if (rslvners != null && rslvners.Count > 0)
+                        if (resolvers != null && resolvers.Count > 0)
                         {
-                            var selectedService = rslvners[0];
+                            var selectedService = resolvers[0];
                             ComponentName cn = new ComponentName(selectedService.ServiceInfo.PackageName, selectedService.ServiceInfo.Name);
                             eintent.SetComponent(cn);
                             eintent.PutExtra("PackageName", PackageName);
@@ -1692,10 +1692,10 @@ namespace Alnotor.Warehouse.Compact
 
             if (base.ActionBarManager != null)
             {
-                var awardt = base.ActionBarManager.GetActionBarDrawerToggle();
-                if (awardt != null)
+                var toggle = base.ActionBarManager.GetActionBarDrawerToggle();
+                if (toggle != null)
                 {
-                    awardt.OnConfigurationChanged(newConfig);
+                    toggle.OnConfigurationChanged(newConfig);
                 }
             }
 
@@ -1762,7 +1762,7 @@ namespace Alnotor.Warehouse.Compact
             {
                 var result = base.DispatchTouchEvent(ev);
 
-                if (TextMarkup.HasMakruper)
+                if (TextMarkup.HasMarkuper)
                 {
                     TextMarkup.OnGlobalTouchEvent(ev);
                 }
@@ -3693,9 +3693,9 @@ namespace Alnotor.Warehouse.Compact
             try
             {
                 var pm = Alnotor.Common.Context.PackageManager;
-                Intent svcIntent1 = new Intent(pluginIntentName);
+                Intent svcIntent = new Intent(pluginIntentName);
 
-                var plugServList = pm.QueryIntentServices(svcIntent1, PackageInfoFlags.Services);
+                var plugServList = pm.QueryIntentServices(svcIntent, PackageInfoFlags.Services);
 
                 if (plugServList.Count == 0)
                 {
@@ -3739,9 +3739,9 @@ namespace Alnotor.Warehouse.Compact
             try
             {
                 var cn = new ComponentName(svc.PackageName, pluginIntentName);
-                var _intent = new Intent();
-                _intent.SetComponent(cn);
-                StopService(_intent);
+                var intent = new Intent();
+                intent.SetComponent(cn);
+                StopService(intent);
             }
             catch (Exception ex)
             {
@@ -3974,7 +3974,7 @@ namespace Alnotor.Warehouse.Compact
 
         HashSet<string> PDTRequiringDeviceRebootAfterInstallationPlugin = new HashSet<string>() { "idata95w series" };
 
-        private void ck()
+        private void SetSoftInputAlwaysHidden()
         {
             this.Window.SetSoftInputMode(SoftInput.StateAlwaysHidden);
         }

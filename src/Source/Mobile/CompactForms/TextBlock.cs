@@ -34,7 +34,7 @@ namespace Alnotor.CompactForms
 
         public static string CssStyleFolderDB { get; set; }
 
-        public static bool HasMakruper
+        public static bool HasMarkuper
         {
             get { lock (_linkBlocks) { return _linkBlocks.Exists(w => w.TryGetTarget(out var b) && b.Parent != null); } }
         }
