@@ -155,7 +155,7 @@ namespace Android.OS
 
     public enum BuildVersionCodes
     {
-        JellyBean = 16, Kitkat = 19, LollipopMr1 = 22, Q = 29
+        JellyBean = 16, Kitkat = 19, LollipopMr1 = 22, M = 23, N = 24, O = 26, Q = 29
     }
 
     public static class Build

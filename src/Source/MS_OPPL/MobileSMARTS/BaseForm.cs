@@ -612,7 +612,7 @@ namespace Alnotor.Warehouse.Compact
                             eintent.SetComponent(cn);
                             eintent.PutExtra("PackageName", PackageName);
                             StopService(eintent);
-                            if ((int)Android.OS.Build.VERSION.SdkInt >= 26)
+                            if (Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.O)
                             {
                                 StartForegroundService(eintent);
                             }
@@ -713,7 +713,7 @@ namespace Alnotor.Warehouse.Compact
                         Intent intent = new Intent(Intent.ActionView);
                         Java.IO.File file = new Java.IO.File(filePath);
                         Android.Net.Uri path = null;
-                        if ((int)Android.OS.Build.VERSION.SdkInt >= 24)
+                        if (Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.N)
                         {
                             path = AndroidX.Core.Content.FileProvider.GetUriForFile(this, "com.alnotor.android.MobileSMARTS.v3.provider", file);
                             intent.AddFlags(ActivityFlags.GrantReadUriPermission);
@@ -761,9 +761,9 @@ namespace Alnotor.Warehouse.Compact
             intent.AddFlags(ActivityFlags.NewTask | ActivityFlags.SingleTop);
             var pending = PendingIntent.GetActivity(Android.App.Application.Context, 999, intent, PendingIntentFlags.OneShot);
             var mgr = (AlarmManager)Android.App.Application.Context.GetSystemService(Context.AlarmService);
-            if ((int)Android.OS.Build.VERSION.SdkInt >= 19)
+            if (Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.Kitkat)
             {
-                if ((int)Android.OS.Build.VERSION.SdkInt >= 23)
+                if (Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.M)
                 {
                     mgr.SetExactAndAllowWhileIdle(AlarmType.Rtc, Java.Lang.JavaSystem.CurrentTimeMillis() + 1000, pending);
                 }
@@ -1667,10 +1667,10 @@ namespace Alnotor.Warehouse.Compact
             relPms = new RelativeLayout.LayoutParams(RelativeLayout.LayoutParams.MatchParent, RelativeLayout.LayoutParams.WrapContent);
             bottomBar.ContentDescription = "BottomBar";
             bottomBarLayout.AddView(bottomBar, relPms);
-            FloatingActionButton.NewOp.Create(this, _layoutMain, bottomBarLayout.Id, 2131623943, 0);
+            FloatingActionButton.NewOp.Create(this, _layoutMain, bottomBarLayout.Id, Resource.Layout.floating_action_button, 0);
             FloatingActionButton.NewOp.SetFloatingButtonResorceImage(Alnotor.CompactForms.Resource.Drawable.ic_add_white_36dp);
             FloatingActionButton.NewOp.CustomBackgroundColor = new Color(255, 127, 35);
-            FloatingActionButton.Default.Create(this, _layoutMain, bottomBarLayout.Id, 2131623943, 1);
+            FloatingActionButton.Default.Create(this, _layoutMain, bottomBarLayout.Id, Resource.Layout.floating_action_button, 1);
             FloatingActionButton.Default.SetFloatingButtonResorceImage(Resource.Drawable.ic_barcode_scan);
             new Thread(AfterOnLoad).Start();
         }
