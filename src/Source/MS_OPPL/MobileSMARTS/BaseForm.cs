@@ -413,7 +413,7 @@ namespace Alnotor.Warehouse.Compact
         {
             var result = false;
 
-            var errorStr = (string)null;
+            string errorStr = null;
 
             if (url.StartsWith("mobilesmarts://"))
             {
@@ -443,7 +443,7 @@ namespace Alnotor.Warehouse.Compact
                             ms1.Timeout = 5000;
 
                             bool bServerForIdNotFound = false;
-                            var AppInfoStr = (string)null;
+                            string AppInfoStr = null;
                             string testAddrPort = null;
 
                             try
@@ -2154,9 +2154,9 @@ namespace Alnotor.Warehouse.Compact
                     callback(false);
                 return;
             }
-            if (apps.Count(x => !Config.Config.Instance.IsAppFiltered((Alnotor.Infrastructure.AppInstanceInfo)x)) == 1 && autoSelectIfOne)
+            if (apps.Count(x => !Config.Config.Instance.IsAppFiltered(x)) == 1 && autoSelectIfOne)
             {
-                var firstApp = apps.FirstOrDefault(x => !Config.Config.Instance.IsAppFiltered((Alnotor.Infrastructure.AppInstanceInfo)x));
+                var firstApp = apps.FirstOrDefault(x => !Config.Config.Instance.IsAppFiltered(x));
                 if (firstApp != null)
                 {
                     if (!string.IsNullOrEmpty(Alnotor.Warehouse.Compact.Config.Config.Instance?.AppTypeId) || !firstApp.IsDemo)
@@ -2387,7 +2387,6 @@ namespace Alnotor.Warehouse.Compact
         {
             FormStack.InvokeIfNeeded(new ThreadStart(() =>
             {
-                var activity = sender;
                 if (FormStack.Session["EndApp"] != null && (bool)FormStack.Session["EndApp"])
                 {
                     Exit(false);
@@ -2895,7 +2894,7 @@ namespace Alnotor.Warehouse.Compact
         {
             var result = false;
 
-            if ((int)Android.OS.Build.VERSION.SdkInt < (int)code)
+            if (Android.OS.Build.VERSION.SdkInt < code)
             {
                 result = true;
                 _incompatibleFirmwareMessage = string.Format(LR.Get("Mobile device has firmware version {0} installed. It requires at least version {1} to work correctly. We recommend updating the version!"), Build.VERSION.Release, stringCode);
